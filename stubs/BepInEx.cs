@@ -54,7 +54,7 @@ namespace BepInEx.Configuration
     {
         private readonly string _path;
         private readonly Dictionary<string, string> _fileValues = new Dictionary<string, string>();
-        private readonly List<string[]> _entries = new List<string[]>();
+        private readonly List<(string Section, string Key, string Description, string Value)> _entries = new List<(string Section, string Key, string Description, string Value)>();
 
         public ConfigFile(string path)
         {
@@ -86,7 +86,7 @@ namespace BepInEx.Configuration
             T value = _fileValues.TryGetValue(section + "." + key, out text)
                 ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture)
                 : defaultValue;
-            _entries.Add(new[] { section, key, description, Convert.ToString(value, CultureInfo.InvariantCulture) });
+            _entries.Add((section, key, description, Convert.ToString(value, CultureInfo.InvariantCulture)));
             Save();
             return new ConfigEntry<T>(value);
         }
@@ -94,14 +94,14 @@ namespace BepInEx.Configuration
         private void Save()
         {
             StringBuilder sb = new StringBuilder();
-            foreach (IGrouping<string, string[]> section in _entries.GroupBy(entry => entry[0]))
+            foreach (var section in _entries.GroupBy(entry => entry.Section))
             {
                 sb.AppendLine("[" + section.Key + "]");
-                foreach (string[] entry in section)
+                foreach (var entry in section)
                 {
                     sb.AppendLine();
-                    sb.AppendLine("## " + entry[2]);
-                    sb.AppendLine(entry[1] + " = " + entry[3]);
+                    sb.AppendLine("## " + entry.Description);
+                    sb.AppendLine(entry.Key + " = " + entry.Value);
                 }
                 sb.AppendLine();
             }

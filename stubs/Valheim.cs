@@ -232,11 +232,12 @@ public class Terminal
     public void TryRunCommand(string text)
     {
         string[] words = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        ConsoleCommand command;
         if (words.Length == 0)
         {
             return;
         }
+
+        ConsoleCommand command;
         if (s_commands.TryGetValue(words[0], out command))
         {
             command.Action(new ConsoleEventArgs(words, this));
