@@ -166,7 +166,7 @@ namespace DeepNorthSnowRestore
         public static void Load(ManualLogSource log)
         {
             _log = log;
-            _statePath = Path.Combine(Paths.ConfigPath, "com.zalteto.valheim.deepnorthsnowrestore.state");
+            _statePath = Path.Combine(Paths.ConfigPath, DeepNorthSnowRestorePlugin.ModGuid + ".state");
             CurrentEpoch = 0;
             RestoredZones.Clear();
 
