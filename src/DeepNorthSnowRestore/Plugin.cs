@@ -364,10 +364,9 @@ namespace DeepNorthSnowRestore
                 return report;
             }
 
-            int epoch;
             if (beginPendingEpoch)
             {
-                epoch = SnowRestoreState.BeginNewEpoch();
+                int epoch = SnowRestoreState.BeginNewEpoch();
                 report.Note = $"Started pending Deep North restore epoch {epoch}; unloaded Deep North zones will restore when loaded.";
             }
 
